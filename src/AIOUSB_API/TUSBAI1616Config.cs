@@ -22,12 +22,12 @@ namespace AIOUSB_API
             aConfig.ChannelsRange.CopyTo(retAry, 0);
             // Starts one before the end so each pre-increment writes the next slot: indices 16 to
             // 20 for 16 ranges.
-            int diaps = aConfig.ChannelsRange.Length-1;
-            retAry[++diaps] = aConfig.CalibMode;
-            retAry[++diaps] = aConfig.TrigMode;
-            retAry[++diaps] = aConfig.StartStopCh;
-            retAry[++diaps] = aConfig.Oversample;
-            retAry[++diaps] = aConfig.StartStopChEx;
+            int index = aConfig.ChannelsRange.Length-1;
+            retAry[++index] = aConfig.CalibMode;
+            retAry[++index] = aConfig.TrigMode;
+            retAry[++index] = aConfig.StartStopCh;
+            retAry[++index] = aConfig.Oversample;
+            retAry[++index] = aConfig.StartStopChEx;
 
             return retAry;
         }
@@ -38,9 +38,9 @@ namespace AIOUSB_API
             // given entry.
             int n = (ranges == null) ? 16 : ranges.Length;
             this.ChannelsRange = new Byte[n];
-            for (int diaps = 0; diaps < this.ChannelsRange.Length; diaps++)
+            for (int i = 0; i < this.ChannelsRange.Length; i++)
 			{
-                    this.ChannelsRange[diaps] = (ranges == null) ? (byte)0X00 : ranges[diaps];
+                    this.ChannelsRange[i] = (ranges == null) ? (byte)0X00 : ranges[i];
             }
             this.TrigMode = trigMode;
             this.CalibMode = calibMode;

@@ -61,9 +61,9 @@ namespace AppContLog
         public static void Report_Unhandled_Exception(System.Exception ex)
         {
             // Unhandled exception report: write message and stack trace to a text file in TEMP, then show it
-            string  loggedSince = System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            string  timeStamp = System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
             string  logText  = "" + ex.Message + "\r\n" + ex.StackTrace;
-            string  path = System.IO.Path.Combine (System.IO.Path.GetTempPath(), "exception_" + loggedSince + ".TXT"); 
+            string  path = System.IO.Path.Combine (System.IO.Path.GetTempPath(), "exception_" + timeStamp + ".TXT"); 
             System.IO.StreamWriter log;
             log = new System.IO.StreamWriter( path );
             log.Write(logText);

@@ -59,25 +59,25 @@ namespace DetectForm
 
         public uint UpdateDeviceList()
         {
-            uint fptHasDevice    = AIOUSB.GetDevices();
+            uint deviceMask      = AIOUSB.GetDevices();
             uint goodDeviceCount = 0;
             DeviceList.Items.Clear();
-            for(uint diaps= 0; diaps<=7; diaps++)
+            for(uint deviceIndex= 0; deviceIndex<=7; deviceIndex++)
             {
-                mDeviceExists[diaps] = false;
-                if ((fptHasDevice & (1 << (int)diaps)) == 0)
-                    DeviceList.Items.Add(String.Format("#{0}  (no-device)", diaps));
+                mDeviceExists[deviceIndex] = false;
+                if ((deviceMask & (1 << (int)deviceIndex)) == 0)
+                    DeviceList.Items.Add(String.Format("#{0}  (no-device)", deviceIndex));
                 else
                 {   // ck == acceptable for us
                     uint deviceID = 0;
                     String description = "?";
-                    AIOUSB.QueryDeviceInfo(diaps, out deviceID, out description);
+                    AIOUSB.QueryDeviceInfo(deviceIndex, out deviceID, out description);
                     bool isOK = (((deviceID >= 0x8140) && (deviceID <= 0x815D)) || 
                                  (deviceID == 0x815F)    );
 
                     if (isOK)
                     { // all is good
-                        mDeviceExists[diaps]=true;
+                        mDeviceExists[deviceIndex]=true;
                         goodDeviceCount++;
                         description = description + String.Format("  uPID={0:X4}", deviceID);
                     }
@@ -85,7 +85,7 @@ namespace DetectForm
                     { // not supported
                         description = description + String.Format("  uPID={0:X4}  ignored", deviceID);
                     }
-                    string str = String.Format("#{0}  {1}", diaps, description);
+                    string str = String.Format("#{0}  {1}", deviceIndex, description);
                     DeviceList.Items.Add(str);
                 }
             }

@@ -25,10 +25,10 @@ namespace MainForm
 
         public void TMainForm_FormLoad(Object Sender, EventArgs evarg)
         {
-            int pvt = Marshal.SizeOf(new IntPtr()); // ptr in bytes
-            String app_pvtstr = (pvt > 4) ? "64 bit" : "32 bit";
+            int ptrSize = Marshal.SizeOf(new IntPtr()); // ptr in bytes
+            String app_bitness = (ptrSize > 4) ? "64 bit" : "32 bit";
 
-            do_append_to_report("Started App ContLog (" + app_pvtstr + ") \r\n");
+            do_append_to_report("Started App ContLog (" + app_bitness + ") \r\n");
 
             A2D_callback = WorkUnit.AD_Callback;
             WorkUnit.mMainForm = this;
@@ -73,7 +73,7 @@ namespace MainForm
             this.Close();
         }
 
-        public void btnStop_Click(Object Sender, EventArgs _e1)
+        public void btnStop_Click(Object Sender, EventArgs evarg)
         {
             this.InvokeAsyncEvent(ASYNC_ABORT_STREAM);
         }
@@ -211,49 +211,49 @@ namespace MainForm
             // Check DeviceID is valid?
             uint deviceID = 0;
             String description = "";
-            uint arKetVal = AIOUSB.QueryDeviceInfo(WorkUnit.mDIX, out deviceID, out description);
-            if (arKetVal != 0)
+            uint aretVal = AIOUSB.QueryDeviceInfo(WorkUnit.mDIX, out deviceID, out description);
+            if (aretVal != 0)
             {
                 String strMsg = String.Format("QueryDeviceInfo({0:X},_,_) \r\n\n", WorkUnit.mDIX);
-                do_append_to_report("Error=" + arKetVal + " --- FAILED! " + strMsg);
+                do_append_to_report("Error=" + aretVal + " --- FAILED! " + strMsg);
                 return false;
             }
 
             // Setup/Init device configuration - 
             { // Stop Cntr-1 clock before configuring
                 double freqHz = 0; // 0Hz means Stop first if already Cntr1 was running
-                arKetVal = AIOUSB.CTR_StartOutputFreq(WorkUnit.mDIX, 0, ref freqHz);
-                if (arKetVal != 0)
+                aretVal = AIOUSB.CTR_StartOutputFreq(WorkUnit.mDIX, 0, ref freqHz);
+                if (aretVal != 0)
                 {
                     String strMsg = String.Format("CTR_StartOutputFreq({0:X},0,Hz) \r\n\n", WorkUnit.mDIX);
-                    do_append_to_report("Error=" + arKetVal + " --- FAILED! " + strMsg);
+                    do_append_to_report("Error=" + aretVal + " --- FAILED! " + strMsg);
                     return false;
                 }
     
                 // scan all channels
                 WorkUnit.mNumChannels = ADChannels; // the channels you want are enabled
-                byte x1 = (byte)(WorkUnit.mNumChannels - 1);
-                byte x2 = (byte)(0 & 15);
-                WorkUnit.mConfig.StartStopCh = (byte)((x1 << 4) | (x2 & 15));
-                WorkUnit.mConfig.StartStopChEx = (byte)((x1 & 0xF0) | (x2 >> 4));
+                byte endChannel = (byte)(WorkUnit.mNumChannels - 1);
+                byte startChannel = (byte)(0 & 15);
+                WorkUnit.mConfig.StartStopCh = (byte)((endChannel << 4) | (startChannel & 15));
+                WorkUnit.mConfig.StartStopChEx = (byte)((endChannel & 0xF0) | (startChannel >> 4));
                 
                 // set device configuration
-                arKetVal = AIOUSB.ADC_SetConfig(WorkUnit.mDIX, WorkUnit.mConfig);
-                if (arKetVal != 0)
+                aretVal = AIOUSB.ADC_SetConfig(WorkUnit.mDIX, WorkUnit.mConfig);
+                if (aretVal != 0)
                 {
                     String strMsg = String.Format("ADC_SetConfig({0:X},_) \r\n\n", WorkUnit.mDIX);
-                    do_append_to_report("Error=" + arKetVal + " --- FAILED! " + strMsg);
+                    do_append_to_report("Error=" + aretVal + " --- FAILED! " + strMsg);
                     return false;
                 }
                 
                 // Load calibration (call after ADC_SetConfig)
                 { String calFileName = ":AUTO:";
-                    arKetVal = AIOUSB.ADC_SetCal(WorkUnit.mDIX, calFileName);
-                    if (arKetVal != 0) 
+                    aretVal = AIOUSB.ADC_SetCal(WorkUnit.mDIX, calFileName);
+                    if (aretVal != 0) 
                     {
                         String strMsg =  String.Format("ADC_SetCal({0:X},\"{1}\") \r\n\n", WorkUnit.mDIX, calFileName) ;
                         String strErr =  String.Format(
-                                "Error=0x{0:X} ---- ", arKetVal);
+                                "Error=0x{0:X} ---- ", aretVal);
                         do_append_to_report(strErr + strMsg);
                     }
                 }
@@ -296,27 +296,27 @@ namespace MainForm
             uint dwTransferSize = 512; // 2 pages = 2*256 = 512
             uint dwXferCount = 64;
             uint dwUser = 0;
-            arKetVal = AIOUSB.ADC_BulkContinuousCallbackStart(
+            aretVal = AIOUSB.ADC_BulkContinuousCallbackStart(
                         WorkUnit.mDIX, dwTransferSize, dwXferCount, dwUser, A2D_callback);
               //   Reference: Records may only be obtained in whole-page 
               //              quantities. For this reason all buffer sizes 
               //              in bytes must be a multiple of n*0x100. 
             
-            if (arKetVal != 0)
+            if (aretVal != 0)
             {
                 String strMsg = String.Format("ADC_BulkContinuousCallbackStart({0:X},,,) \r\n\n", WorkUnit.mDIX);
-                do_append_to_report("Error=" + arKetVal + " --- FAILED! " + strMsg);
+                do_append_to_report("Error=" + aretVal + " --- FAILED! " + strMsg);
                 WorkUnit.CloseLog(); // close handle on failure to signal LOG/FILE ending    
                 return false;
             }
 
             // Use Cntr-1 to pace A2D scanning
             {  double freqHz = 100.0 / ADChannels;
-                arKetVal = AIOUSB.CTR_StartOutputFreq(WorkUnit.mDIX, 0, ref freqHz);
-                if (arKetVal != 0)
+                aretVal = AIOUSB.CTR_StartOutputFreq(WorkUnit.mDIX, 0, ref freqHz);
+                if (aretVal != 0)
                 {
                     String strMsg = String.Format("CTR_StartOutputFreq({0:X},,) \r\n\n", WorkUnit.mDIX);
-                    do_append_to_report("Error=" + arKetVal + " --- FAILED! " + strMsg);
+                    do_append_to_report("Error=" + aretVal + " --- FAILED! " + strMsg);
                     WorkUnit.CloseLog(); // close handle on failure to signal LOG/FILE ending
                     return false;
                 }
