@@ -62,7 +62,7 @@ namespace AppContLog
         {
             // Unhandled exception report: write message and stack trace to a text file in TEMP, then show it
             string  timeStamp = System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            string  logText  = "" + ex.Message + "\r\n" + ex.StackTrace;
+            string  logText  = ex.Message + "\r\n" + ex.StackTrace;
             string  path = System.IO.Path.Combine (System.IO.Path.GetTempPath(), "exception_" + timeStamp + ".TXT"); 
             System.IO.StreamWriter log;
             log = new System.IO.StreamWriter( path );

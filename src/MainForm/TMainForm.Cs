@@ -233,7 +233,7 @@ namespace MainForm
                 // scan all channels
                 WorkUnit.mNumChannels = ADChannels; // the channels you want are enabled
                 byte endChannel = (byte)(WorkUnit.mNumChannels - 1);
-                byte startChannel = (byte)(0 & 15);
+                byte startChannel = 0 & 15;
                 WorkUnit.mConfig.StartStopCh = (byte)((endChannel << 4) | (startChannel & 15));
                 WorkUnit.mConfig.StartStopChEx = (byte)((endChannel & 0xF0) | (startChannel >> 4));
                 
@@ -272,8 +272,7 @@ namespace MainForm
                 WorkUnit.CloseLog(); // sets mLogFile to null;
 
                 // open the new, now existing file
-                System.IO.FileMode fileOpenMode = System.IO.FileMode.Open;
-                WorkUnit.mLogFile = new System.IO.FileStream(WorkUnit.mLogPath, fileOpenMode);
+                WorkUnit.mLogFile = new System.IO.FileStream(WorkUnit.mLogPath, System.IO.FileMode.Open);
 
                 // write preamble: csv-text HEADER contains column header names: 
                 WorkUnit.mLogText.Clear();
@@ -282,7 +281,7 @@ namespace MainForm
                 {
                     WorkUnit.mLogText.Append(String.Format("ch{0:D02},", i));
                 }
-                WorkUnit.mLogText.Append(String.Format("_\r\n"));
+                WorkUnit.mLogText.Append("_\r\n");
                 WorkUnit.WriteLog(WorkUnit.mLogText.ToString(), true);
                 WorkUnit.mLogText.Clear();
            

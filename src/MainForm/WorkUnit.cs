@@ -174,16 +174,14 @@ namespace MainForm
                     mLogText.Append( String.Format( "{0}#,", mNumScans ) );
 
                 // These are 16-bit data items, not 8bits
-                uint valueNow = (uint) mDataRcvd[i];
- 
 				// print a value item
-				mLogText.Append(String.Format("{0},", (Int16)valueNow));
+				mLogText.Append(String.Format("{0},", mDataRcvd[i]));
 
 				// Add newline every n value items
                 if ((++mNextChannel) >= mNumChannels)
 				{ // full scan of all channels buffered
                     // A trailing "_" closes each row to match the header's final "_" column.
-                    mLogText.Append( String.Format( "_\r\n",  /*dummy for appending \r\n,*/ 0) );
+                    mLogText.Append("_\r\n");
                     WriteLog(mLogText.ToString(), /*flushToDisk*/isGuiUpdateNow);
                     mNumScans++;
                     mNextChannel = 0;
