@@ -310,7 +310,7 @@ namespace MainForm
             }
 
             // Use Cntr-1 to pace A2D scanning
-            {  double freqHz = 100.0 / ADChannels;
+            {  double freqHz = WorkUnit.SAMPLING_FREQUENCY_HZ / ADChannels;
                 aretVal = AIOUSB.CTR_StartOutputFreq(WorkUnit.mDIX, 0, ref freqHz);
                 if (aretVal != 0)
                 {

@@ -39,7 +39,7 @@ namespace MainForm
         /// One slot more than a chunk; a callback with more than 257 samples is reported as lost
         /// and not copied.
         /// </summary>
-        public static Int16[] mDataRcvd = new Int16[256 + 1];
+        public static Int16[] mDataRcvd = new Int16[NUM_SAMPLES_PER_CHUNK + 1];
         public const int NUM_SAMPLES_PER_CHUNK = 256; // immutable!   
 		public static uint mNextChannel = 0;
         public static uint mNumChannels = 0;
